@@ -1,0 +1,6 @@
+namespace Placeholders
+{
+    class ProgramStub
+    {
+    }
+}

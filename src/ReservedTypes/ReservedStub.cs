@@ -1,0 +1,6 @@
+namespace ReservedTypes
+{
+    class ReservedStub
+    {
+    }
+}
