@@ -101,26 +101,26 @@ namespace CardProtocol
 
         internal bool IsStatusOk()
         {
-            if (frame.TrailerHigh() == 0x90 && frame.TrailerLow() == 0x00)
-                return false;
+            if (frame.TrailerHigh == 0x90 && frame.TrailerLow == 0x00)
+                return true;
 
-            if (frame.TrailerHigh() == 0x61)
-                return false;
+            if (frame.TrailerHigh == 0x61)
+                return true;
 
-            return true;
+            return false;
         }
 
         internal Int16 GetStatusWord()
         {
-            return ByteConversion.ByteConverter.MakeShort(frame.TrailerLow(), frame.TrailerHigh());
+            return ByteConversion.ByteConverter.MakeShort(frame.TrailerLow, frame.TrailerHigh);
         }
 
         internal Int64 WriteData(byte[] data)
         {
-            if (data.Length > frame.PayloadLength())
+            if (data.Length > frame.PayloadLength)
                 return 1;
 
-            ByteConversion.ByteConverter.CopyBlock(data, 0, frame.Payload(), 0, data.Length);
+            ByteConversion.ByteConverter.CopyBlock(data, 0, frame.Payload, 0, data.Length);
 
             return 0;
         }

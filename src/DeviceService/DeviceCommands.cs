@@ -1,3 +1,4 @@
+using QQqokimF3v1D624EONf;
 using System;
 using System.Text;
 using System.Security.Cryptography;

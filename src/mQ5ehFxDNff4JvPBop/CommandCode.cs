@@ -1,0 +1,34 @@
+namespace mQ5ehFxDNff4JvPBop
+{
+    /// <summary>
+    /// Instruction byte (INS) of each command frame sent to the key.
+    /// </summary>
+    internal enum CommandCode : byte
+    {
+        // key identity, at any level
+        CMD_READ_UID = 0x10,
+        CMD_READ_NAME = 0x11,
+
+        // open, verify and close
+        CMD_READ_COUNTER = 0x20,
+        CMD_WRITE_COUNTER = 0x21,
+        CMD_AUTHENTICATE = 0x22,
+
+        // file storage by address, P1 P2 the address
+        CMD_READ_FILE_STORAGE = 0x30,
+        CMD_WRITE_FILE_STORAGE = 0x31,
+
+        // one 256-byte page, P1 the page number
+        CMD_READ_PAGE = 0x32,
+        CMD_WRITE_PAGE = 0x33,
+
+        // the 16-byte memory
+        CMD_READ_MEMORY = 0x34,
+        CMD_WRITE_MEMORY = 0x35,
+
+        // 3DES-CBC: set the IV, encrypt, decrypt
+        CMD_WRITE_KEY_DATA = 0x40,
+        CMD_READ_KEY_DATA = 0x41,
+        CMD_ERASE_KEY_DATA = 0x42
+    }
+}
