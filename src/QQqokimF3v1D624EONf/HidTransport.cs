@@ -239,7 +239,6 @@ namespace QQqokimF3v1D624EONf
                 return 5;
             }
 
-            Array.Clear(report, 0, ReportSize);
             if (0 == NativeMethods.HidD_GetFeature(handle, report, ReportSize))
             {
                 ErrorStore.Record(ErrorCode.ERROR_RECEIVE);
