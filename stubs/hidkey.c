@@ -233,13 +233,20 @@ static uint16_t runCommand(int key, int command, const unsigned char *in, int in
     return SW_WRONG_INS;
 }
 
-/* the key's index behind a handle, or -1 */
-static int keyOf(void *handle)
+/* the slot of an open handle, or -1 */
+static intptr_t slotOf(void *handle)
 {
     intptr_t slot = (intptr_t)handle - 1;
     if (slot < 0 || slot >= (intptr_t)(sizeof(handles) / sizeof(handles[0])) || handles[slot] == 0)
         return -1;
-    return interfaces[handles[slot] - 1].key;
+    return slot;
+}
+
+/* the key's index behind a handle, or -1 */
+static int keyOf(void *handle)
+{
+    intptr_t slot = slotOf(handle);
+    return slot < 0 ? -1 : interfaces[handles[slot] - 1].key;
 }
 
 void HidD_GetHidGuid(Guid *guid)
@@ -314,8 +321,8 @@ void *CreateFile(const char *fileName, uint32_t desiredAccess, uint32_t shareMod
 
 int CloseHandle(void *handle)
 {
-    intptr_t slot = (intptr_t)handle - 1;
-    if (slot < 0 || slot >= (intptr_t)(sizeof(handles) / sizeof(handles[0])) || handles[slot] == 0)
+    intptr_t slot = slotOf(handle);
+    if (slot < 0)
         return 0;
     handles[slot] = 0;
     return 1;
