@@ -1,6 +1,7 @@
 using Smart.Net.Smart1000;
 using System;
 using System.Linq;
+using System.Reflection;
 using System.Security.Cryptography;
 using Xunit;
 
@@ -210,6 +211,30 @@ namespace Smart.Net.Smart1000.Tests
 
             Assert.Equal(1, Smart1000App.Smart1000TriDESCBCEncrypt(key, new Byte[8], new Byte[12]));
             Assert.Equal(1, Smart1000App.Smart1000TriDESCBCDecrypt(key, new Byte[8], new Byte[12]));
+        }
+
+        [Fact]
+        public void ReplyFramesWhoseLengthLeavesTheFrameAreRefused()
+        {
+            // A reply's length, bytes 2-3 high byte first, counts its payload and two trailer
+            // bytes, which must stand within the 530-byte frame: 0x0210 runs past it, 0x8010 is
+            // negative.
+            Type channelType = typeof(Smart1000App).Assembly.GetType("CardProtocol.ApduChannel");
+            MethodInfo wrapCommand = channelType.GetMethod("WrapCommand", BindingFlags.Instance | BindingFlags.NonPublic);
+            Byte[] key = Bytes(8, 1);
+
+            foreach (Byte lengthHigh in new Byte[] { 0x02, 0x80 })
+            {
+                Byte[] frame = new Byte[530];
+                frame[2] = lengthHigh;
+                frame[3] = 0x10;
+                using (DES des = DES.Create())
+                {
+                    des.Padding = PaddingMode.None;
+                    des.CreateEncryptor(key, new Byte[8]).TransformBlock(frame, 2, 528, frame, 2);
+                }
+                Assert.NotEqual(0L, wrapCommand.Invoke(Activator.CreateInstance(channelType, true), new Object[] { frame, key }));
+            }
         }
     }
 }

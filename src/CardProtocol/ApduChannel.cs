@@ -91,7 +91,8 @@ namespace CardProtocol
 
             payloadLength = ByteConversion.ByteConverter.MakeShort(GetP2Byte(), GetP1Byte());
 
-            frame.ExtractPayload(data, index, payloadLength);
+            if (0 != frame.ExtractPayload(data, index, payloadLength))
+                return 3;
 
             GetResponseBuffer()[0] = data[526];
             GetResponseBuffer()[1] = data[527];

@@ -38,9 +38,9 @@ namespace FrameCodec
         internal Int64 ExtractPayload(Byte[] buffer, Int32 offset, Int32 length)
         {
             Int64 bufferLength = buffer.Length;
-            // Only the whole array is checked. offset + length must lie within buffer, or the
-            // indexing below throws.
-            if (bufferLength < 2)
+            // length counts the payload and the trailer, so it is at least 2 and must end within
+            // buffer.
+            if (bufferLength < 2 || length < 2 || offset + length > bufferLength)
             {
                 return 1;
             }

@@ -13,15 +13,15 @@ namespace HidInterop
         public const Int32 IoControlCode = 5;
         public const UInt32 DigcfPresent = 0x00000001;
         public const UInt32 DigcfAllClasses = 0x00000002;
-        public const UInt32 ShareRead = 0x00000004;
-        public const UInt32 ShareWrite = 0x00000008;
+        public const UInt32 ShareRead = 0x00000001;
+        public const UInt32 ShareWrite = 0x00000002;
         public const UInt32 GenericRead = 0x80000000;
         public const UInt32 GenericWrite = 0x40000000;
-        public const UInt32 OpenExisting = 0x00000002;
+        public const UInt32 OpenExisting = 0x00000003;
         public const UInt32 CreateNew = 0x00000001;
         public const UInt32 FileWriteAccess = 0x40000000;
-        public const UInt32 OpenAlways = 0x00000003;
-        public const UInt32 TruncateExisting = 0x00000004;
+        public const UInt32 OpenAlways = 0x00000004;
+        public const UInt32 TruncateExisting = 0x00000005;
 
         public const Int32 NoFlags = 0;
         public const UInt32 ErrorIoPending = 997;
@@ -95,7 +95,7 @@ namespace HidInterop
         /// HidD_FreePreparsedData
         /// </summary>
         [DllImport("hid.dll", SetLastError = true)]
-        internal static extern Boolean HidD_FreePreparsedData(ref IntPtr preparsedData);
+        internal static extern Boolean HidD_FreePreparsedData(IntPtr preparsedData);
 
         /// <summary>
         /// HidP_GetCaps

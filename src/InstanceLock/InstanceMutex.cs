@@ -38,7 +38,7 @@ namespace InstanceLock
                 unauthorized = true;
             }
 
-            // initiallyOwned is true, so the thread that creates the mutex already holds it.
+            // initiallyOwned is false, so the mutex stays free until WaitForLock.
             if (mutexNotExist)
             {
                 String sid = System.Environment.UserDomainName + @"\" + System.Environment.UserName;
@@ -66,7 +66,7 @@ namespace InstanceLock
                 // denying the current user the right to modify
                 // the mutex or wait on the mutex. Creating the mutex
                 // will be allowed, but using it will not.
-                globalMutex = new Mutex(true,
+                globalMutex = new Mutex(false,
                                         @"Global\cf95b67d-8de0-4296-aba1-d1183c304098",
                                         out mutexCreated,
                                         securitySettings);

@@ -91,6 +91,7 @@ namespace KeyOperations
             MD5 calculateMD5HashKeyStructSecret = MD5.Create();
             // MD5 yields 16 bytes, which become 32 lowercase hex characters.
             hashKeyStruct = calculateMD5HashKeyStructSecret.ComputeHash(keyStruct);
+            calculateMD5HashKeyStructSecret.Dispose();
 
             StringBuilder sb = new StringBuilder();
 

@@ -101,13 +101,11 @@ namespace QQqokimF3v1D624EONf
                 if (!detail.DevicePath.ToLowerInvariant().Contains(ids))
                     continue;
 
-                // GENERIC_READ | GENERIC_WRITE; FILE_SHARE_READ | FILE_SHARE_WRITE, 0x01 | 0x02;
-                // OPEN_EXISTING, 3
                 IntPtr handle = NativeMethods.CreateFile(detail.DevicePath,
                                                          NativeMethods.GenericRead | NativeMethods.GenericWrite,
-                                                         NativeMethods.CreateNew | NativeMethods.OpenExisting,
+                                                         NativeMethods.ShareRead | NativeMethods.ShareWrite,
                                                          IntPtr.Zero,
-                                                         NativeMethods.OpenAlways,
+                                                         NativeMethods.OpenExisting,
                                                          NativeMethods.NoFlags,
                                                          IntPtr.Zero);
                 if (handle == NativeMethods.InvalidHandle)
