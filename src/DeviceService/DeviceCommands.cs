@@ -1,4 +1,4 @@
-using QQqokimF3v1D624EONf;
+using HidInterop;
 using System;
 using System.Text;
 using System.Security.Cryptography;

@@ -1,4 +1,3 @@
-using PEOpI4t99D9p6AkBX5;
 using System;
 using System.Collections.Generic;
 namespace ErrorLog

@@ -1,7 +1,6 @@
-using mQ5ehFxDNff4JvPBop;
-using QQqokimF3v1D624EONf;
+using HidInterop;
+using KeyStatus;
 using System;
-using ZHAOKE1PYUciZlSUGl;
 namespace KeyCommands
 {
     // sends key data commands to the device

@@ -1,10 +1,10 @@
 using System.Security.Cryptography;
 using System.Text;
 using KeyDevice;
-using mQ5ehFxDNff4JvPBop;
-using QQqokimF3v1D624EONf;
+using HidInterop;
+using KeyCommands;
 using System;
-using ZHAOKE1PYUciZlSUGl;
+using KeyStatus;
 namespace KeyOperations
 {
     /// <summary>

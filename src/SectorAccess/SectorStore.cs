@@ -1,7 +1,7 @@
-using mQ5ehFxDNff4JvPBop;
-using QQqokimF3v1D624EONf;
+using HidInterop;
+using KeyCommands;
+using KeyStatus;
 using System;
-using ZHAOKE1PYUciZlSUGl;
 namespace SectorAccess
 {
     /// <summary>

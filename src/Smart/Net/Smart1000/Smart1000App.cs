@@ -1,6 +1,5 @@
 using DeviceService;
 using ErrorLog;
-using PEOpI4t99D9p6AkBX5;
 using System;
 namespace Smart.Net.Smart1000
 {

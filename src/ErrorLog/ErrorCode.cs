@@ -1,4 +1,4 @@
-namespace PEOpI4t99D9p6AkBX5
+namespace ErrorLog
 {
     /// <summary>
     /// Error codes kept by ErrorStore. A status word that the key answers in place of 0x9000 is

@@ -1,4 +1,4 @@
-namespace mQ5ehFxDNff4JvPBop
+namespace KeyCommands
 {
     /// <summary>
     /// Instruction byte (INS) of each command frame sent to the key.

@@ -1,4 +1,4 @@
-namespace ZHAOKE1PYUciZlSUGl
+namespace KeyStatus
 {
     /// <summary>
     /// Communication protect levels of a key handle. A key found starts at level 2; a

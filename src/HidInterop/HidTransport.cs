@@ -2,18 +2,15 @@ using ByteConversion;
 using CardProtocol;
 using DesCrypto;
 using ErrorLog;
-using HidInterop;
 using InstanceLock;
+using KeyCommands;
 using KeyDevice;
 using KeyStatus;
-using mQ5ehFxDNff4JvPBop;
-using PEOpI4t99D9p6AkBX5;
 using System;
 using System.Collections.Generic;
 using System.Runtime.InteropServices;
 using System.Security.Principal;
-using ZHAOKE1PYUciZlSUGl;
-namespace QQqokimF3v1D624EONf
+namespace HidInterop
 {
     /// <summary>
     /// Finds the keys among the HID devices and exchanges command frames with them through
