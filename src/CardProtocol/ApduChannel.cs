@@ -79,7 +79,7 @@ namespace CardProtocol
 
             Int16 crc;
             Crc16 crcCalculator = new Crc16();
-            crc = (Int16)crcCalculator.eRHmlpsjJ(data, length - 2);
+            crc = (Int16)crcCalculator.Calculate(data, length - 2);
 
             checksum[0] = ByteConversion.ByteConverter.HighByte(crc);
             checksum[1] = ByteConversion.ByteConverter.LowByte(crc);

@@ -6,7 +6,7 @@ namespace CardProtocol
     class Crc16
     {
         // checksum of the first length bytes of data
-        internal UInt16 eRHmlpsjJ(byte[] data, Int64 length)
+        internal UInt16 Calculate(byte[] data, Int64 length)
         {
             UInt16 crc = 0xFFFF;
 

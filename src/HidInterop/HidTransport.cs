@@ -217,7 +217,7 @@ namespace HidInterop
             frame[4 + inputLength] = p1;
             frame[5 + inputLength] = p2;
 
-            Int16 crc = (Int16)new Crc16().eRHmlpsjJ(frame, CrcOffset);
+            Int16 crc = (Int16)new Crc16().Calculate(frame, CrcOffset);
             frame[CrcOffset] = ByteConverter.HighByte(crc);
             frame[CrcOffset + 1] = ByteConverter.LowByte(crc);
 
