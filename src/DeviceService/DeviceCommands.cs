@@ -12,19 +12,19 @@ namespace DeviceService
         static SectorAccess.SectorStore sectorStore = new SectorAccess.SectorStore(transport);
         static KeyCommands.KeyCommandSender keyCommands = new KeyCommands.KeyCommandSender(transport);
 
-        public static Int64 ReadClock()
+        public static Int64 GetLastError()
         {
             return ErrorLog.ErrorStore.GetFirstError();
         }
 
 
-        public static Int64 QuerySession(UInt32 vendorCode, UInt32 productCode, out Int64[] handles, ref Int64 count)
+        public static Int64 FindKeys(UInt32 vendorCode, UInt32 productCode, out Int64[] handles, ref Int64 count)
         {
             return keyOperator.FindKeys(vendorCode, productCode, out handles, ref count);
         }
 
 
-        public static Int64 QuerySessionName(Int64 handle, ref String name)
+        public static Int64 ReadUid(Int64 handle, ref String name)
         {
             return keyOperator.ReadUidHash(handle, ref name);
         }
@@ -54,7 +54,7 @@ namespace DeviceService
         }
 
 
-        public static Int64 CloseSession(Int64 handle, Int32 value)
+        public static Int64 Verify(Int64 handle, Int32 value)
         {
             if (0 != keyOperator.WriteCounter(handle, value))
                 return 1;
@@ -80,25 +80,25 @@ namespace DeviceService
         }
 
 
-        public static Int64 ReadBytes(Int64 handle, byte command, byte[] data)
+        public static Int64 ReadPage(Int64 handle, byte pageNumber, byte[] data)
         {
-            if (0 != sectorStore.ExecuteKeyed(handle, command, 0, data))
+            if (0 != sectorStore.ExecuteKeyed(handle, pageNumber, 0, data))
                 return 1;
 
             return 0;
         }
 
 
-        public static Int64 WriteBytes(Int64 handle, byte command, byte[] data)
+        public static Int64 WritePage(Int64 handle, byte pageNumber, byte[] data)
         {
-            if (0 != sectorStore.ExecuteSecure(handle, command, 0, data))
+            if (0 != sectorStore.ExecuteSecure(handle, pageNumber, 0, data))
                 return 1;
 
             return 0;
         }
 
 
-        public static Int64 ReadStatusRecord(Int64 handle, byte[] record)
+        public static Int64 ReadMemory(Int64 handle, byte[] record)
         {
             if (0 != sectorStore.WriteRecord(handle, record))
                 return 1;
@@ -107,7 +107,7 @@ namespace DeviceService
         }
 
 
-        public static Int64 WriteStatusRecord(Int64 handle, byte[] record)
+        public static Int64 WriteMemory(Int64 handle, byte[] record)
         {
             if (0 != sectorStore.ReadRecord(handle, record))
                 return 1;
@@ -140,7 +140,7 @@ namespace DeviceService
         }
 
 
-        public static Int64 ReadSectors(Int64 handle, byte[] key, byte[] data)
+        public static Int64 TriDesCbcEncrypt(Int64 handle, byte[] iv, byte[] data)
         {
             Int64 blockCount, remainder, blockIndex;
             byte[] block;
@@ -151,7 +151,7 @@ namespace DeviceService
 
             blockCount = data.Length / 512;
             remainder = data.Length % 512;
-            if (0 != keyCommands.WriteKeyData(handle, key))
+            if (0 != keyCommands.WriteKeyData(handle, iv))
                 return 2;
             block = new byte[512];
 
@@ -181,7 +181,7 @@ namespace DeviceService
         }
 
 
-        public static Int64 WriteSectors(Int64 handle, byte[] key, byte[] data)
+        public static Int64 TriDesCbcDecrypt(Int64 handle, byte[] iv, byte[] data)
         {
             Int64 blockCount, remainder, blockIndex;
             byte[] block;
@@ -192,7 +192,7 @@ namespace DeviceService
 
             blockCount = data.Length / 512;
             remainder = data.Length % 512;
-            if (0 != keyCommands.WriteKeyData(handle, key))
+            if (0 != keyCommands.WriteKeyData(handle, iv))
                 return 2;
             block = new byte[512];
 
@@ -222,7 +222,7 @@ namespace DeviceService
         }
 
 
-        public static Int64 ResetSession(Int64 handle)
+        public static Int64 Close(Int64 handle)
         {
             if (0 != keyOperator.Authenticate(handle))
                 return 1;

@@ -31,7 +31,7 @@ namespace Smart.Net.Smart1000
         public static Int64 Smart1000GetLastError()
         {
             // Passes the DeviceCommands result straight through. ErrorStore is not consulted here.
-            return DeviceCommands.ReadClock();
+            return DeviceCommands.GetLastError();
         }
 
         // Global
@@ -49,7 +49,7 @@ namespace Smart.Net.Smart1000
         {
             // The fixed first argument is passed along with appID. keyNumber is by ref, so it
             // carries a value in and the found count back out.
-            return DeviceCommands.QuerySession(1830u, appID, out keyHandles, ref keyNumber);
+            return DeviceCommands.FindKeys(1830u, appID, out keyHandles, ref keyNumber);
         }
 
         // Global
@@ -62,7 +62,7 @@ namespace Smart.Net.Smart1000
         //
         public static Int64 Smart1000GetUID(Int64 keyHandle, ref String szUID)
         {
-            return DeviceCommands.QuerySessionName(keyHandle, ref szUID);
+            return DeviceCommands.ReadUid(keyHandle, ref szUID);
         }
 
         // Global
@@ -88,7 +88,7 @@ namespace Smart.Net.Smart1000
         /// </summary>
         public static Int64 Smart1000Verify(Int64 keyHandle, Int32 response)
         {
-            return DeviceCommands.CloseSession(keyHandle, response);
+            return DeviceCommands.Verify(keyHandle, response);
         }
 
         // Global
@@ -145,7 +145,7 @@ namespace Smart.Net.Smart1000
 
             // Only the low 8 bits of pageNumber reach the device. For example, 257 addresses page
             // 1.
-            Int64 OK = DeviceCommands.ReadBytes(keyHandle, (Byte)pageNumber, tempBuffer);
+            Int64 OK = DeviceCommands.ReadPage(keyHandle, (Byte)pageNumber, tempBuffer);
 
             // A device failure returns 2 without adding anything to ErrorStore.
             if (OK != 0)
@@ -186,7 +186,7 @@ namespace Smart.Net.Smart1000
             Array.Copy(pBuffer, tempBuffer, pBuffer.Length);
 
             // The same 8-bit truncation of pageNumber as in ReadPage applies.
-            return DeviceCommands.WriteBytes(keyHandle, (Byte)pageNumber, tempBuffer);
+            return DeviceCommands.WritePage(keyHandle, (Byte)pageNumber, tempBuffer);
         }
 
         // Global
@@ -205,7 +205,7 @@ namespace Smart.Net.Smart1000
 
             // Unlike the page methods, the device is read before the length is checked. An
             // oversized pBuffer therefore still triggers a read, then returns 2.
-            if (0 != DeviceCommands.ReadStatusRecord(keyHandle, tempBuffer))
+            if (0 != DeviceCommands.ReadMemory(keyHandle, tempBuffer))
             {
                 return 1;
             }
@@ -244,7 +244,7 @@ namespace Smart.Net.Smart1000
 
             Array.Copy(pBuffer, tempBuffer, pBuffer.Length);
 
-            return DeviceCommands.WriteStatusRecord(keyHandle, tempBuffer);
+            return DeviceCommands.WriteMemory(keyHandle, tempBuffer);
         }
 
         // global
@@ -259,7 +259,7 @@ namespace Smart.Net.Smart1000
         public static Int64 Smart1000Close(Int64 keyHandle)
         {
             // Call after the open, read and write steps are finished.
-            return DeviceCommands.ResetSession(keyHandle);
+            return DeviceCommands.Close(keyHandle);
         }
 
         // global
@@ -289,7 +289,7 @@ namespace Smart.Net.Smart1000
         public static Int64 Smart1000TriDESCBCEncrypt(Int64 keyHandle, Byte[] iv, Byte[] pDataBuffer)
         {
             // pDataBuffer is both input and output, so the caller's array receives the result.
-            return DeviceCommands.ReadSectors(keyHandle, iv, pDataBuffer);
+            return DeviceCommands.TriDesCbcEncrypt(keyHandle, iv, pDataBuffer);
         }
 
         // Global
@@ -305,7 +305,7 @@ namespace Smart.Net.Smart1000
         public static Int64 Smart1000TriDESCBCDecrypt(Int64 keyHandle, Byte[] iv, Byte[] pDataBuffer)
         {
             // As with encryption, pDataBuffer is overwritten with the result.
-            return DeviceCommands.WriteSectors(keyHandle, iv, pDataBuffer);
+            return DeviceCommands.TriDesCbcDecrypt(keyHandle, iv, pDataBuffer);
         }
     }
 }
