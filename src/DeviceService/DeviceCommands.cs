@@ -65,7 +65,7 @@ namespace DeviceService
 
         public static Int64 ReadBlock(Int64 handle, Int64 address, byte[] data)
         {
-            if (0 != sectorStore.ReadSectors(handle, address, data))
+            if (0 != sectorStore.ReadFileStorage(handle, address, data))
                 return 1;
 
             return 0;
@@ -74,7 +74,7 @@ namespace DeviceService
 
         public static Int64 WriteBlock(Int64 handle, Int64 address, byte[] data)
         {
-            if (0 != sectorStore.WriteSectors(handle, address, data))
+            if (0 != sectorStore.WriteFileStorage(handle, address, data))
                 return 1;
             return 0;
         }
@@ -82,7 +82,7 @@ namespace DeviceService
 
         public static Int64 ReadPage(Int64 handle, byte pageNumber, byte[] data)
         {
-            if (0 != sectorStore.ExecuteKeyed(handle, pageNumber, 0, data))
+            if (0 != sectorStore.ReadPage(handle, pageNumber, 0, data))
                 return 1;
 
             return 0;
@@ -91,7 +91,7 @@ namespace DeviceService
 
         public static Int64 WritePage(Int64 handle, byte pageNumber, byte[] data)
         {
-            if (0 != sectorStore.ExecuteSecure(handle, pageNumber, 0, data))
+            if (0 != sectorStore.WritePage(handle, pageNumber, 0, data))
                 return 1;
 
             return 0;
@@ -100,7 +100,7 @@ namespace DeviceService
 
         public static Int64 ReadMemory(Int64 handle, byte[] record)
         {
-            if (0 != sectorStore.WriteRecord(handle, record))
+            if (0 != sectorStore.ReadMemory(handle, record))
                 return 1;
 
             return 0;
@@ -109,7 +109,7 @@ namespace DeviceService
 
         public static Int64 WriteMemory(Int64 handle, byte[] record)
         {
-            if (0 != sectorStore.ReadRecord(handle, record))
+            if (0 != sectorStore.WriteMemory(handle, record))
                 return 1;
 
             return 0;
@@ -120,7 +120,7 @@ namespace DeviceService
         {
             byte[] nameBuffer = new byte[16];
 
-            if (0 != sectorStore.Provision(handle, nameBuffer))
+            if (0 != sectorStore.ReadName(handle, nameBuffer))
                 return 1;
 
             StringBuilder nameBuilder = new StringBuilder();

@@ -18,44 +18,44 @@ namespace SectorAccess
             this.device = device;
         }
 
-        // ReadSectors: file storage from address, as many bytes as data holds
-        public Int64 ReadSectors(Int64 keyHandle, Int64 address, Byte[] data)
+        // ReadFileStorage: file storage from address, as many bytes as data holds
+        public Int64 ReadFileStorage(Int64 keyHandle, Int64 address, Byte[] data)
         {
             return Execute(keyHandle, CommandCode.CMD_READ_FILE_STORAGE, (Byte)(address >> 8), (Byte)address, null, data);
         }
 
-        // WriteSectors: data to file storage at address
-        public Int64 WriteSectors(Int64 keyHandle, Int64 address, Byte[] data)
+        // WriteFileStorage: data to file storage at address
+        public Int64 WriteFileStorage(Int64 keyHandle, Int64 address, Byte[] data)
         {
             return Execute(keyHandle, CommandCode.CMD_WRITE_FILE_STORAGE, (Byte)(address >> 8), (Byte)address, data, null);
         }
 
-        // ExecuteKeyed: read the page numbered p1
-        public Int64 ExecuteKeyed(Int64 keyHandle, Byte p1, Byte p2, Byte[] data)
+        // ReadPage: read the page numbered p1
+        public Int64 ReadPage(Int64 keyHandle, Byte p1, Byte p2, Byte[] data)
         {
             return Execute(keyHandle, CommandCode.CMD_READ_PAGE, p1, p2, null, data);
         }
 
-        // ExecuteSecure: write the page numbered p1
-        public Int64 ExecuteSecure(Int64 keyHandle, Byte p1, Byte p2, Byte[] data)
+        // WritePage: write the page numbered p1
+        public Int64 WritePage(Int64 keyHandle, Byte p1, Byte p2, Byte[] data)
         {
             return Execute(keyHandle, CommandCode.CMD_WRITE_PAGE, p1, p2, data, null);
         }
 
-        // WriteRecord: fills record from the key's memory
-        public Int64 WriteRecord(Int64 keyHandle, Byte[] record)
+        // ReadMemory: fills record from the key's memory
+        public Int64 ReadMemory(Int64 keyHandle, Byte[] record)
         {
             return Execute(keyHandle, CommandCode.CMD_READ_MEMORY, 0, 0, null, record);
         }
 
-        // ReadRecord: sends record to the key's memory
-        public Int64 ReadRecord(Int64 keyHandle, Byte[] record)
+        // WriteMemory: sends record to the key's memory
+        public Int64 WriteMemory(Int64 keyHandle, Byte[] record)
         {
             return Execute(keyHandle, CommandCode.CMD_WRITE_MEMORY, 0, 0, record, null);
         }
 
-        // Provision: fills name with the key's name, at any protect level
-        public Int64 Provision(Int64 keyHandle, Byte[] name)
+        // ReadName: fills name with the key's name, at any protect level
+        public Int64 ReadName(Int64 keyHandle, Byte[] name)
         {
             if (0 != device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_READ_NAME, 0, 0, null, name))
                 return 1;
