@@ -73,7 +73,7 @@ enum {
     CMD_READ_FILE_STORAGE = 0x30, CMD_WRITE_FILE_STORAGE = 0x31,
     CMD_READ_PAGE = 0x32, CMD_WRITE_PAGE = 0x33,
     CMD_READ_MEMORY = 0x34, CMD_WRITE_MEMORY = 0x35,
-    CMD_WRITE_KEY_DATA = 0x40, CMD_READ_KEY_DATA = 0x41, CMD_ERASE_KEY_DATA = 0x42,
+    CMD_WRITE_IV = 0x40, CMD_ENCRYPT = 0x41, CMD_DECRYPT = 0x42,
 };
 
 #pragma pack(push, 1)
@@ -178,7 +178,7 @@ static uint16_t runCommand(int key, int command, const unsigned char *in, int in
         return SW_OK;
     }
 
-    if (command < CMD_READ_FILE_STORAGE || command > CMD_ERASE_KEY_DATA)
+    if (command < CMD_READ_FILE_STORAGE || command > CMD_DECRYPT)
         return SW_WRONG_INS;
     if (!keys[key].verified)
         return SW_SECURITY;
@@ -217,16 +217,16 @@ static uint16_t runCommand(int key, int command, const unsigned char *in, int in
             return SW_WRONG_LENGTH;
         memcpy(keys[key].memory, in, 16);
         return SW_OK;
-    case CMD_WRITE_KEY_DATA:
+    case CMD_WRITE_IV:
         if (inLength != 8)
             return SW_WRONG_LENGTH;
         memcpy(keys[key].chain, in, 8);
         return SW_OK;
-    case CMD_READ_KEY_DATA:
-    case CMD_ERASE_KEY_DATA:
+    case CMD_ENCRYPT:
+    case CMD_DECRYPT:
         if (inLength % 8 != 0)
             return SW_WRONG_LENGTH;
-        tripleDes(key, in, out, inLength, command == CMD_READ_KEY_DATA ? DES_ENCRYPT : DES_DECRYPT);
+        tripleDes(key, in, out, inLength, command == CMD_ENCRYPT ? DES_ENCRYPT : DES_DECRYPT);
         *outLength = inLength;
         return SW_OK;
     }

@@ -151,7 +151,7 @@ namespace DeviceService
 
             blockCount = data.Length / 512;
             remainder = data.Length % 512;
-            if (0 != keyCommands.WriteKeyData(handle, iv))
+            if (0 != keyCommands.WriteIv(handle, iv))
                 return 2;
             block = new byte[512];
 
@@ -159,7 +159,7 @@ namespace DeviceService
             {
                 Array.Copy(data, blockIndex * 512, block, 0, block.Length);
 
-                if (0 != keyCommands.ReadKeyData(handle, block))
+                if (0 != keyCommands.Encrypt(handle, block))
                     return 3;
 
                 Array.Copy(block, 0, data, blockIndex * 512, 512);
@@ -171,7 +171,7 @@ namespace DeviceService
 
                 Array.Copy(data, blockIndex * 512, tail, 0, remainder);
 
-                if (0 != keyCommands.ReadKeyData(handle, tail))
+                if (0 != keyCommands.Encrypt(handle, tail))
                     return 4;
 
                 Array.Copy(tail, 0, data, blockIndex * 512, remainder);
@@ -192,7 +192,7 @@ namespace DeviceService
 
             blockCount = data.Length / 512;
             remainder = data.Length % 512;
-            if (0 != keyCommands.WriteKeyData(handle, iv))
+            if (0 != keyCommands.WriteIv(handle, iv))
                 return 2;
             block = new byte[512];
 
@@ -200,7 +200,7 @@ namespace DeviceService
             {
                 Array.Copy(data, blockIndex * 512, block, 0, block.Length);
 
-                if (0 != keyCommands.EraseKeyData(handle, block))
+                if (0 != keyCommands.Decrypt(handle, block))
                     return 3;
 
                 Array.Copy(block, 0, data, blockIndex * 512, 512);
@@ -212,7 +212,7 @@ namespace DeviceService
 
                 Array.Copy(data, blockIndex * 512, tail, 0, remainder);
 
-                if (0 != keyCommands.EraseKeyData(handle, tail))
+                if (0 != keyCommands.Decrypt(handle, tail))
                     return 4;
 
                 Array.Copy(tail, 0, data, blockIndex * 512, remainder);

@@ -27,8 +27,8 @@ namespace KeyCommands
         CMD_WRITE_MEMORY = 0x35,
 
         // 3DES-CBC: set the IV, encrypt, decrypt
-        CMD_WRITE_KEY_DATA = 0x40,
-        CMD_READ_KEY_DATA = 0x41,
-        CMD_ERASE_KEY_DATA = 0x42
+        CMD_WRITE_IV = 0x40,
+        CMD_ENCRYPT = 0x41,
+        CMD_DECRYPT = 0x42
     }
 }

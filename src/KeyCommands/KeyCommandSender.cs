@@ -17,8 +17,8 @@ namespace KeyCommands
             this.device = device;
         }
 
-        // WriteKeyData
-        public Int64 WriteKeyData(Int64 keyHandle, Byte[] keyValue)
+        // WriteIv
+        public Int64 WriteIv(Int64 keyHandle, Byte[] iv)
         {
             Int64 ReturnValue = 0;
             if (0 != device.SetPrePassword(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
@@ -26,8 +26,8 @@ namespace KeyCommands
                 return 1;
             }
 
-            // No reply buffer, since the write only sends keyValue.
-            ReturnValue = device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_WRITE_KEY_DATA, 0, 0, keyValue, null);
+            // No reply buffer, since the write only sends iv.
+            ReturnValue = device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_WRITE_IV, 0, 0, iv, null);
             if (ReturnValue != 0)
             {
                 return 2;
@@ -36,7 +36,7 @@ namespace KeyCommands
             return ReturnValue;
         }
 
-        public Int64 ReadKeyData(Int64 keyHandle, Byte[] keyValue)
+        public Int64 Encrypt(Int64 keyHandle, Byte[] data)
         {
             Int64 ReturnValue = 0;
             if (0 != device.SetPrePassword(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
@@ -44,8 +44,8 @@ namespace KeyCommands
                 return 1;
             }
 
-            // The same array serves as input and output, so the reply overwrites keyValue.
-            ReturnValue = device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_READ_KEY_DATA, 0, 0, keyValue, keyValue);
+            // The same array serves as input and output, so the reply overwrites data.
+            ReturnValue = device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_ENCRYPT, 0, 0, data, data);
             if (ReturnValue != 0)
             {
                 return 2;
@@ -54,7 +54,7 @@ namespace KeyCommands
             return ReturnValue;
         }
 
-        public Int64 EraseKeyData(Int64 keyHandle, Byte[] keyValue)
+        public Int64 Decrypt(Int64 keyHandle, Byte[] data)
         {
             Int64 ReturnValue = 0;
             if (0 != device.SetPrePassword(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
@@ -62,8 +62,8 @@ namespace KeyCommands
                 return 1;
             }
 
-            // keyValue is overwritten by the reply, as in ReadKeyData.
-            ReturnValue = device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_ERASE_KEY_DATA, 0, 0, keyValue, keyValue);
+            // data is overwritten by the reply, as in Encrypt.
+            ReturnValue = device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_DECRYPT, 0, 0, data, data);
             if (ReturnValue != 0)
             {
                 return 2;
