@@ -69,7 +69,7 @@ static const unsigned char sessionKey[8] = { 0x3B, 0x5D, 0x71, 0x0E, 0x94, 0xA2,
 /* command codes, as CommandCode */
 enum {
     CMD_READ_UID = 0x10, CMD_READ_NAME = 0x11,
-    CMD_READ_COUNTER = 0x20, CMD_WRITE_COUNTER = 0x21, CMD_AUTHENTICATE = 0x22,
+    CMD_READ_COUNTER = 0x20, CMD_WRITE_COUNTER = 0x21, CMD_CLOSE = 0x22,
     CMD_READ_FILE_STORAGE = 0x30, CMD_WRITE_FILE_STORAGE = 0x31,
     CMD_READ_PAGE = 0x32, CMD_WRITE_PAGE = 0x33,
     CMD_READ_MEMORY = 0x34, CMD_WRITE_MEMORY = 0x35,
@@ -173,7 +173,7 @@ static uint16_t runCommand(int key, int command, const unsigned char *in, int in
         keys[key].opened = 0;
         keys[key].verified = 1;
         return SW_OK;
-    case CMD_AUTHENTICATE:
+    case CMD_CLOSE:
         keys[key].opened = keys[key].verified = 0;
         return SW_OK;
     }

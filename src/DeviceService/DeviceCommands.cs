@@ -224,7 +224,7 @@ namespace DeviceService
 
         public static Int64 Close(Int64 handle)
         {
-            if (0 != keyOperator.Authenticate(handle))
+            if (0 != keyOperator.Close(handle))
                 return 1;
 
             return 0;

@@ -12,7 +12,7 @@ namespace KeyCommands
         // open, verify and close
         CMD_READ_COUNTER = 0x20,
         CMD_WRITE_COUNTER = 0x21,
-        CMD_AUTHENTICATE = 0x22,
+        CMD_CLOSE = 0x22,
 
         // file storage by address, P1 P2 the address
         CMD_READ_FILE_STORAGE = 0x30,

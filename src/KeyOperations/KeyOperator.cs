@@ -8,7 +8,7 @@ using KeyStatus;
 namespace KeyOperations
 {
     /// <summary>
-    /// Counter, fingerprint and authentication commands over one HidTransport.
+    /// Counter, fingerprint and close commands over one HidTransport.
     /// </summary>
     internal class KeyOperator
     {
@@ -105,18 +105,18 @@ namespace KeyOperations
             return 0;
         }
 
-        // Authenticate
-        public Int64 Authenticate(Int64 keyHandle)
+        // Close
+        public Int64 Close(Int64 keyHandle)
         {
             Int64 ReturnValue = 0;
 
-            // Authentication runs at protect level 4, like the key data commands.
+            // Closing runs at protect level 4, like the key data commands.
             if (0 != device.SetPrePassword(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
             {
                 return 1;
             }
 
-            ReturnValue = device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_AUTHENTICATE, 0, 0, null, null);
+            ReturnValue = device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_CLOSE, 0, 0, null, null);
             if (ReturnValue != 0)
             {
                 return 2;
