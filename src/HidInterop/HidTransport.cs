@@ -128,8 +128,8 @@ namespace HidInterop
             return 0;
         }
 
-        // SetPrePassword
-        public Int64 SetPrePassword(Int64 keyHandle, KeyMode level)
+        // RequireProtectLevel
+        public Int64 RequireProtectLevel(Int64 keyHandle, KeyMode level)
         {
             KeyState state;
 

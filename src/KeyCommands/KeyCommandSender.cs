@@ -12,7 +12,7 @@ namespace KeyCommands
         // constructor
         public KeyCommandSender(HidTransport device)
         {
-            // Every command below first raises the protect level to 4. Each returns 1 if that step
+            // Every command below first requires protect level 4. Each returns 1 if that step
             // fails, 2 if the command fails, and 0 otherwise.
             this.device = device;
         }
@@ -21,7 +21,7 @@ namespace KeyCommands
         public Int64 WriteIv(Int64 keyHandle, Byte[] iv)
         {
             Int64 ReturnValue = 0;
-            if (0 != device.SetPrePassword(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
+            if (0 != device.RequireProtectLevel(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
             {
                 return 1;
             }
@@ -39,7 +39,7 @@ namespace KeyCommands
         public Int64 Encrypt(Int64 keyHandle, Byte[] data)
         {
             Int64 ReturnValue = 0;
-            if (0 != device.SetPrePassword(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
+            if (0 != device.RequireProtectLevel(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
             {
                 return 1;
             }
@@ -57,7 +57,7 @@ namespace KeyCommands
         public Int64 Decrypt(Int64 keyHandle, Byte[] data)
         {
             Int64 ReturnValue = 0;
-            if (0 != device.SetPrePassword(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
+            if (0 != device.RequireProtectLevel(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
             {
                 return 1;
             }

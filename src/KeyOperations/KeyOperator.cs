@@ -58,7 +58,7 @@ namespace KeyOperations
             Int64 ReturnValue = 0;
 
             // Write runs at level 2. The level is raised to 4 only after a successful write.
-            if (0 != device.SetPrePassword(keyHandle, KeyMode.CMD_PROTECT_LEVEL2))
+            if (0 != device.RequireProtectLevel(keyHandle, KeyMode.CMD_PROTECT_LEVEL2))
                 return 1;
 
             Byte[] writeBuffer = BitConverter.GetBytes(counter);
@@ -111,7 +111,7 @@ namespace KeyOperations
             Int64 ReturnValue = 0;
 
             // Closing runs at protect level 4, like the key data commands.
-            if (0 != device.SetPrePassword(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
+            if (0 != device.RequireProtectLevel(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
             {
                 return 1;
             }

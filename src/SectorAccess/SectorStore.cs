@@ -67,7 +67,7 @@ namespace SectorAccess
         // if the command fails, and 0 otherwise.
         private Int64 Execute(Int64 keyHandle, CommandCode command, Byte p1, Byte p2, Byte[] input, Byte[] output)
         {
-            if (0 != device.SetPrePassword(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
+            if (0 != device.RequireProtectLevel(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
                 return 1;
 
             if (0 != device.DeviceChannelDataTranslation(keyHandle, command, p1, p2, input, output))
