@@ -20,56 +20,50 @@ namespace KeyCommands
         // WriteIv
         public Int64 WriteIv(Int64 keyHandle, Byte[] iv)
         {
-            Int64 ReturnValue = 0;
             if (0 != device.RequireProtectLevel(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
             {
                 return 1;
             }
 
             // No reply buffer, since the write only sends iv.
-            ReturnValue = device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_WRITE_IV, 0, 0, iv, null);
-            if (ReturnValue != 0)
+            if (0 != device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_WRITE_IV, 0, 0, iv, null))
             {
                 return 2;
             }
 
-            return ReturnValue;
+            return 0;
         }
 
         public Int64 Encrypt(Int64 keyHandle, Byte[] data)
         {
-            Int64 ReturnValue = 0;
             if (0 != device.RequireProtectLevel(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
             {
                 return 1;
             }
 
             // The same array serves as input and output, so the reply overwrites data.
-            ReturnValue = device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_ENCRYPT, 0, 0, data, data);
-            if (ReturnValue != 0)
+            if (0 != device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_ENCRYPT, 0, 0, data, data))
             {
                 return 2;
             }
 
-            return ReturnValue;
+            return 0;
         }
 
         public Int64 Decrypt(Int64 keyHandle, Byte[] data)
         {
-            Int64 ReturnValue = 0;
             if (0 != device.RequireProtectLevel(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
             {
                 return 1;
             }
 
             // data is overwritten by the reply, as in Encrypt.
-            ReturnValue = device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_DECRYPT, 0, 0, data, data);
-            if (ReturnValue != 0)
+            if (0 != device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_DECRYPT, 0, 0, data, data))
             {
                 return 2;
             }
 
-            return ReturnValue;
+            return 0;
         }
     }
 }

@@ -55,16 +55,13 @@ namespace KeyOperations
         // write counter of key
         public Int64 WriteCounter(Int64 keyHandle, Int32 counter)
         {
-            Int64 ReturnValue = 0;
-
             // Write runs at level 2. The level is raised to 4 only after a successful write.
             if (0 != device.RequireProtectLevel(keyHandle, KeyMode.CMD_PROTECT_LEVEL2))
                 return 1;
 
             Byte[] writeBuffer = BitConverter.GetBytes(counter);
 
-            ReturnValue = device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_WRITE_COUNTER, 0, 0, writeBuffer, null);
-            if (ReturnValue != 0)
+            if (0 != device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_WRITE_COUNTER, 0, 0, writeBuffer, null))
             {
                 device.SetCommunicationProtectLevel(keyHandle, KeyMode.CMD_PROTECT_LEVEL2);
 
@@ -73,7 +70,7 @@ namespace KeyOperations
 
             device.SetCommunicationProtectLevel(keyHandle, KeyMode.CMD_PROTECT_LEVEL4);
 
-            return ReturnValue;
+            return 0;
         }
 
         // ReadUidHash
@@ -108,16 +105,13 @@ namespace KeyOperations
         // Close
         public Int64 Close(Int64 keyHandle)
         {
-            Int64 ReturnValue = 0;
-
             // Closing runs at protect level 4, like the key data commands.
             if (0 != device.RequireProtectLevel(keyHandle, KeyMode.CMD_PROTECT_LEVEL4))
             {
                 return 1;
             }
 
-            ReturnValue = device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_CLOSE, 0, 0, null, null);
-            if (ReturnValue != 0)
+            if (0 != device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_CLOSE, 0, 0, null, null))
             {
                 return 2;
             }

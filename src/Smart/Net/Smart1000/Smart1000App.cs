@@ -145,10 +145,8 @@ namespace Smart.Net.Smart1000
 
             // Only the low 8 bits of pageNumber reach the device. For example, 257 addresses page
             // 1.
-            Int64 OK = DeviceCommands.ReadPage(keyHandle, (Byte)pageNumber, tempBuffer);
-
             // A device failure returns 2 without adding anything to ErrorStore.
-            if (OK != 0)
+            if (0 != DeviceCommands.ReadPage(keyHandle, (Byte)pageNumber, tempBuffer))
             {
                 return 2;
             }
