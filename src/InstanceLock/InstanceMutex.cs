@@ -1,3 +1,4 @@
+using KeyDevice;
 using System;
 using System.Threading;
 using System.Security.AccessControl;
@@ -27,7 +28,7 @@ namespace InstanceLock
             try
             {
                 // Each of the two failures below leads to its own recovery path.
-                globalMutex = Mutex.OpenExisting(@"Global\cf95b67d-8de0-4296-aba1-d1183c304098");
+                globalMutex = Mutex.OpenExisting(KeyConstants.MutexName);
             }
             catch (WaitHandleCannotBeOpenedException)
             {
@@ -67,7 +68,7 @@ namespace InstanceLock
                 // the mutex or wait on the mutex. Creating the mutex
                 // will be allowed, but using it will not.
                 globalMutex = new Mutex(false,
-                                        @"Global\cf95b67d-8de0-4296-aba1-d1183c304098",
+                                        KeyConstants.MutexName,
                                         out mutexCreated,
                                         securitySettings);
                 // Another process created the mutex between OpenExisting and this call.
@@ -82,7 +83,7 @@ namespace InstanceLock
                 {
                     // Opens with permission rights only, since waiting is still denied.
                     globalMutex = Mutex.OpenExisting(
-                                        @"Global\cf95b67d-8de0-4296-aba1-d1183c304098",
+                                        KeyConstants.MutexName,
                                             MutexRights.ReadPermissions
                                             | MutexRights.ChangePermissions);
 
@@ -99,7 +100,7 @@ namespace InstanceLock
                     globalMutex.SetAccessControl(securitySettings);
 
                     // Reopens with default rights so that WaitForLock can wait on the mutex.
-                    globalMutex = Mutex.OpenExisting(@"Global\cf95b67d-8de0-4296-aba1-d1183c304098");
+                    globalMutex = Mutex.OpenExisting(KeyConstants.MutexName);
                 }
                 catch (UnauthorizedAccessException ae)
                 {

@@ -9,9 +9,6 @@ namespace KeyDevice
 
         // ids
         public const Int32 AppId = 2341;
-        /// <summary>
-        /// MutexName must match the literal used in InstanceMutex, so change both together.
-        /// </summary>
         public const Int32 DeviceId = 43041;
 
         // some constants
