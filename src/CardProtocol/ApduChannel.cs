@@ -128,7 +128,7 @@ namespace CardProtocol
 
         private Int64 DecryptCommand(byte[] data, byte[] key)
         {
-            byte[] iv = new byte[8];
+            byte[] iv = new byte[KeyDevice.KeyConstants.SmallBlockSize];
 
             if (0 != DesCrypto.DesCipher.DecryptCbc(data, key, iv))
                 return 1;

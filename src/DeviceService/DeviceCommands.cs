@@ -145,7 +145,7 @@ namespace DeviceService
             Int64 blockCount, remainder, blockIndex;
             byte[] block;
 
-            if (data.Length % 8 != 0)
+            if (data.Length % KeyDevice.KeyConstants.SmallBlockSize != 0)
                 return 1;
 
 
@@ -186,7 +186,7 @@ namespace DeviceService
             Int64 blockCount, remainder, blockIndex;
             byte[] block;
 
-            if (data.Length % 8 != 0)
+            if (data.Length % KeyDevice.KeyConstants.SmallBlockSize != 0)
                 return 1;
 
 

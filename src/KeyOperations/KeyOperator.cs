@@ -25,9 +25,9 @@ namespace KeyOperations
         {
             // The app and device IDs come from KeyConstants, not the caller. keyCount is passed as
             // the search limit.
-            return device.GetDevice((UInt32)KeyConstants.AppId,
-                                    (UInt32)KeyConstants.DeviceId,
-                                    (UInt32)(keyCount),
+            return device.GetDevice(KeyConstants.AppId,
+                                    KeyConstants.DeviceId,
+                                    (UInt32)keyCount,
                                     out keyHandles,
                                     ref retrieveKeyCount);
         }
@@ -77,7 +77,7 @@ namespace KeyOperations
         public Int64 ReadUidHash(Int64 keyHandle, ref String keyFingerPrint)
         {
             // The UID record is 32 bytes, the same as KeyConstants.HashSize.
-            Byte[] keyStruct = new Byte[32];
+            Byte[] keyStruct = new Byte[KeyConstants.HashSize];
             Byte[] hashKeyStruct;
 
             if (0 != device.DeviceChannelDataTranslation(keyHandle, CommandCode.CMD_READ_UID, 0, 0, null, keyStruct))
