@@ -220,7 +220,7 @@ namespace Smart.Net.Smart1000.Tests
             // bytes, which must stand within the 530-byte frame: 0x0210 runs past it, 0x8010 is
             // negative.
             Type channelType = typeof(Smart1000App).Assembly.GetType("CardProtocol.ApduChannel");
-            MethodInfo wrapCommand = channelType.GetMethod("WrapCommand", BindingFlags.Instance | BindingFlags.NonPublic);
+            MethodInfo unwrapReply = channelType.GetMethod("UnwrapReply", BindingFlags.Instance | BindingFlags.NonPublic);
             Byte[] key = Bytes(8, 1);
 
             foreach (Byte lengthHigh in new Byte[] { 0x02, 0x80 })
@@ -233,7 +233,7 @@ namespace Smart.Net.Smart1000.Tests
                     des.Padding = PaddingMode.None;
                     des.CreateEncryptor(key, new Byte[8]).TransformBlock(frame, 2, 528, frame, 2);
                 }
-                Assert.NotEqual(0L, wrapCommand.Invoke(Activator.CreateInstance(channelType, true), new Object[] { frame, key }));
+                Assert.NotEqual(0L, unwrapReply.Invoke(Activator.CreateInstance(channelType, true), new Object[] { frame, key }));
             }
         }
     }

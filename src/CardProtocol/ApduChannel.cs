@@ -63,7 +63,7 @@ namespace CardProtocol
 
 
 
-        internal Int64 WrapCommand(byte[] data, byte[] key)
+        internal Int64 UnwrapReply(byte[] data, byte[] key)
         {
             Int64 length;
             Int32 index = 0;

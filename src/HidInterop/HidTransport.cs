@@ -241,7 +241,7 @@ namespace HidInterop
             }
 
             ByteConverter.CopyBlock(frame, 0, report, 1, FrameSize);
-            if (0 != channel.WrapCommand(frame, sessionKey))
+            if (0 != channel.UnwrapReply(frame, sessionKey))
             {
                 ErrorStore.Record(ErrorCode.ERROR_RECEIVE);
                 return 7;
