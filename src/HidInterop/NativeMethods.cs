@@ -74,7 +74,7 @@ namespace HidInterop
         ///  RegisterDeviceNotification
         /// </summary>
         [DllImport("user32.dll", EntryPoint = "RegisterDeviceNotification", SetLastError = true)]
-        internal static extern IntPtr RergisterDeviceNotification(IntPtr recipient, DeviceBroadcastHeader notificationFilter, UInt32 flags);
+        internal static extern IntPtr RegisterDeviceNotification(IntPtr recipient, DeviceBroadcastHeader notificationFilter, UInt32 flags);
 
 
         /// <summary>
